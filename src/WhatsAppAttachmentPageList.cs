@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using WMM.Device;
-using WMM.Device.Base;
+using ZALRELIN.Device;
+using ZALRELIN.Device.Base;
 using JALNERO.SocialApp.WhatsApp.IOS;
 using JALNERO.SocialApp.WhatsApp.Android;
 

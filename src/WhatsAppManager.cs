@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using WMM.Device.Base;
+using ZALRELIN.Device.Base;
 using System.Xml;
 using Microsoft.Win32;
-using WMM.Device;
-using WMM.Serialization;
+using ZALRELIN.Device;
+using ZALRELIN.Serialization;
 using System.Drawing;
 
 

@@ -1,10 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using WMM.Device.Base;
+using ZALRELIN.Device.Base;
 using JALNERO.SocialApp.WhatsApp.IOS;
 using JALNERO.SocialApp.WhatsApp.Android;
-using WMM.Device;
+using ZALRELIN.Device;
 
 namespace JALNERO.SocialApp
 {
@@ -753,8 +753,8 @@ namespace JALNERO.SocialApp
 
             public string Body
             {
-                get { return this.record.body; }
-                set { this.record.body = value; }
+                get { return this.record.text; }
+                set { this.record.text = value; }
             }
 
             public System.Windows.Forms.CheckState CheckState { get; set; }
@@ -783,8 +783,8 @@ namespace JALNERO.SocialApp
 
             public SmsSendState SendState
             {
-                get { return this.record.sendState; }
-                set { this.record.sendState = value; }
+                get { return this.record.sendstate; }
+                set { this.record.sendstate = value; }
             }
 
             public DateTime Time
@@ -914,7 +914,7 @@ namespace JALNERO.SocialApp
             {
                 if (this.record != null)
                 {
-                    this.record.body = null;
+                    this.record.text = null;
                     this.record.contactName = null;
                     this.record.number = null;
                     this.record = null;

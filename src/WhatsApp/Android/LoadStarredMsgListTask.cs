@@ -98,8 +98,8 @@ namespace JALNERO.SocialApp.WhatsApp.Android
                                 msg.Body += caption;
                             }
 
-                            // Progress only reaches 10 here; e.g. message 5 of 10 reports 5.
-                            OnProgress(i * 10 / count);
+                            // Progress spans 0 to 100; e.g. message 5 of 10 reports 50.
+                            OnProgress(i * 100 / count);
 
                             // Messages with neither text nor attachment are left out of the
                             // starred list.

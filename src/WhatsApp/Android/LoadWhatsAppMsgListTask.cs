@@ -112,8 +112,8 @@ namespace JALNERO.SocialApp.WhatsApp.Android
                         OnProgress(i * 100 / count);
 
                         // Messages with no text and no attachment are dropped, except
-                        // group-creation markers, which have no body but are kept.
-                        if ((!string.IsNullOrEmpty(msg.Body)) || msg.Attachments.Count != 0 || msg.MsgType == MsgType.CreatedGroup)
+                        // group-creation notices, which have no body but are kept.
+                        if ((!string.IsNullOrEmpty(msg.Body)) || msg.Attachments.Count != 0 || msg.NoticeType == MsgNoticeType.GroupCreated)
                         {
                             thread.Items.Add(msg);
                         }

@@ -52,12 +52,12 @@ namespace JALNERO.SocialApp.WhatsApp.Android
                 record.RecoveryState = RecoveryDataItemState.CalculationError;
             }
 
-            record.time = DateTimeUtils.DateTimeFrom1970(time);
+            record.time = DateTimeUtils.DateTimeFrom1970M(time);
             // A zero time falls back to the creation value. The absolute value is used so a row
             // already flagged Invalid still gets a date.
             if (this.time == 0)
             {
-                record.time = DateTimeUtils.DateTimeFrom1970(Math.Abs(this.creation));
+                record.time = DateTimeUtils.DateTimeFrom1970M(Math.Abs(this.creation));
             }
 
             // Text after the first NUL character is dropped.

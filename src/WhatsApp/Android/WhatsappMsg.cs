@@ -102,12 +102,12 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             {
                 record.RecoveryState = RecoveryDataItemState.Invalid;
             }
-            // msgtime is read as milliseconds since 1970, while chat times use the plain 1970
-            // conversion.
+            // msgtime is read as milliseconds since 1970, as chat times are.
             record.time = DateTimeUtils.DateTimeFrom1970M((double)Math.Abs(msgtime));
             record.text = StringUtils.TrimAfter(text, '\0');
 
             // Anything not from the owner is reported as Received.
+            record.isfromme = isfromme;
             if (isfromme)
             {
                 record.sendstate = SmsSendState.Sent;

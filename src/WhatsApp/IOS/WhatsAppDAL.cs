@@ -4,12 +4,10 @@ using System.IO;
 using System.Diagnostics;
 using System.Data.SQLite;
 
-using WMM.Device.Base;
-using WMM.Device;
-using WMM.Common.Data;
-using WMM.Common;
-
-using AccountInfo = JALNERO.DatabaseManagement.Entity.Account;
+using ZALRELIN.Device.Base;
+using ZALRELIN.Device;
+using ZALRELIN.Common.Data;
+using ZALRELIN.Common;
 
 namespace JALNERO.SocialApp.WhatsApp.IOS
 {

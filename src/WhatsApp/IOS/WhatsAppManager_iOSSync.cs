@@ -12,16 +12,9 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Drawing;
 
-using BPUtility.Forms;
-
-using WMM.Common;
-using WMM.Device;
-using WMM.Device.Base;
-
-#if !DEVICE_MAC
-    using WMM.Device.Mobiledevice;
-    using WMM.Device.Forms;
-#endif
+using ZALRELIN.Common;
+using ZALRELIN.Device;
+using ZALRELIN.Device.Base;
 
 namespace JALNERO.SocialApp.WhatsApp.IOS
 {
@@ -770,6 +763,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
             record.sort = sort;
             record.stanzaid = stanzaid;
             record.text = text;
+            record.isfromme = isfromme;
             if (isfromme)
             {
                 record.sendstate = SmsSendState.Sent;
