@@ -1,0 +1,79 @@
+using System;
+using System.ComponentModel;
+using System.Data.SQLite;
+using System.IO;
+using System.Threading;
+using Xunit;
+using ZALRELIN.Device;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JALNERO.SocialApp.WhatsApp.Tests
+{
+    /// <summary>
+    /// Writes backup folders at run time and waits on the library's tasks.
+    /// </summary>
+    static class Backup
+    {
+        public static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "wa-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>
+        /// Runs SQL statements against a database file, made with its folder when missing.
+        /// </summary>
+        public static void Sql(string dbPath, string sql, params SQLiteParameter[] parameters)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(dbPath));
+            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + dbPath + ";Pooling=False"))
+            {
+                connection.Open();
+                using (SQLiteCommand command = new SQLiteCommand(sql, connection))
+                {
+                    command.Parameters.AddRange(parameters);
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
+
+        public static void File(string path, byte[] content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            System.IO.File.WriteAllBytes(path, content);
+        }
+
+        /// <summary>
+        /// Starts a load and waits for its completion handler.
+        /// </summary>
+        public static AsyncCompletedEventArgs Run(Func<SyncCompletedHandler, IAsyncTask> start)
+        {
+            AsyncCompletedEventArgs result = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                start(delegate(object sender, AsyncCompletedEventArgs e)
+                {
+                    result = e;
+                    done.Set();
+                });
+                Assert.True(done.Wait(20000), "the task did not complete");
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// A small JPEG of the given size.
+        /// </summary>
+        public static byte[] Jpeg(int width, int height)
+        {
+            using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(width, height))
+            using (MemoryStream stream = new MemoryStream())
+            {
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                return stream.ToArray();
+            }
+        }
+    }
+}
