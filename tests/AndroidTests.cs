@@ -195,8 +195,7 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
             Backup.Run(c => all.Load(2, c, null));
             Assert.False(all.IsPageLoaded(1));
             Assert.True(all.IsPageLoaded(2));
-            Assert.Equal("report.pdf", ((WhatsAppAttachment)all.GetList(2)[0]).FileName);
-            Assert.Equal(1, all.GetList(2).Count);
+            Assert.Equal(new[] { "report.pdf" }, all.GetList(2).Cast<WhatsAppAttachment>().Select(a => a.FileName));
 
             foreach (AttachmentKind kind in new[] { AttachmentKind.Photo, AttachmentKind.Audio, AttachmentKind.Video, AttachmentKind.Others })
             {

@@ -667,7 +667,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
             {
                 record.number = fromJID;
             }
-            record.contactName = msgname;
+            record.contactName = memberName;
             WhatsappMsgType mt = WhatsappMsgType.Text;
             try
             {
