@@ -69,30 +69,6 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
             return dir;
         }
 
-        internal static WhatsAppManager LoadThreads(string dir)
-        {
-            WhatsAppManager manager = new WhatsAppManager(dir, false, false);
-            AsyncCompletedEventArgs e = Backup.Run(c => manager.Threads.Load(c, null));
-            Assert.Null(e.Error);
-            Assert.False(e.Cancelled);
-            return manager;
-        }
-
-        static WhatsAppThread Thread(WhatsAppManager manager, int id)
-        {
-            return (WhatsAppThread)manager.Threads.Find(id);
-        }
-
-        internal static WhatsAppMsgItem[] Messages(WhatsAppMsgItemList list)
-        {
-            System.Collections.Generic.List<WhatsAppMsgItem> items = new System.Collections.Generic.List<WhatsAppMsgItem>();
-            foreach (WhatsAppMsgItem item in list)
-            {
-                items.Add(item);
-            }
-            return items.ToArray();
-        }
-
         static DateTime Ms(long milliseconds)
         {
             return DateTimeOffset.FromUnixTimeMilliseconds(milliseconds).LocalDateTime;
@@ -101,11 +77,11 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
         [Fact]
         public void ChatListGivesEachChatItsMembersTimesAndCounts()
         {
-            WhatsAppManager manager = LoadThreads(NewBackup());
+            WhatsAppManager manager = Backup.LoadThreads(false, NewBackup());
 
             Assert.Equal(SyncState.LoadCompleted, manager.Threads.SyncState);
             Assert.Equal(4, manager.Threads.Count);
-            WhatsAppThread bob = Thread(manager, 1), group = Thread(manager, 2);
+            WhatsAppThread bob = Backup.Thread(manager, 1), group = Backup.Thread(manager, 2);
             Assert.Equal(SmsChatType.SingleChat, bob.Record.chatType);
             Assert.Equal("Bob", bob.Record.numberInfos.Single().ContactName);
             Assert.Equal("+1 555 000 2222", bob.Record.numberInfos.Single().Number);
@@ -117,8 +93,8 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
             Assert.Equal(SmsChatType.GroupChat, group.Record.chatType);
             Assert.Equal(new[] { "Carl", "Bob" }, group.Record.numberInfos.Select(n => n.ContactName));
             Assert.Equal(Ms(1600000000000), group.Record.time);
-            Assert.Equal(SmsChatType.BroadcastList, Thread(manager, 3).Record.chatType);
-            Assert.Equal(SmsChatType.StatusMsg, Thread(manager, 4).Record.chatType);
+            Assert.Equal(SmsChatType.BroadcastList, Backup.Thread(manager, 3).Record.chatType);
+            Assert.Equal(SmsChatType.StatusMsg, Backup.Thread(manager, 4).Record.chatType);
 
             Assert.Equal(8, manager.MsgCount);
             Assert.Equal(2, manager.StarredMsgList.Count);
@@ -132,7 +108,7 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
         [Fact]
         public void FolderWithoutDatabasesGivesAnEmptyChatList()
         {
-            WhatsAppManager manager = LoadThreads(Backup.NewFolder());
+            WhatsAppManager manager = Backup.LoadThreads(false, Backup.NewFolder());
 
             Assert.Equal(0, manager.Threads.Count);
             Assert.Equal(SyncState.LoadCompleted, manager.Threads.SyncState);
@@ -142,13 +118,13 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
         public void MessagesOfAChatCarryTextSenderDirectionAndMedia()
         {
             string dir = NewBackup();
-            WhatsAppManager manager = LoadThreads(dir);
-            WhatsAppThread bob = Thread(manager, 1), group = Thread(manager, 2);
+            WhatsAppManager manager = Backup.LoadThreads(false, dir);
+            WhatsAppThread bob = Backup.Thread(manager, 1), group = Backup.Thread(manager, 2);
 
             Backup.Run(c => bob.Items.Load(c, null));
             Backup.Run(c => group.Items.Load(c, null));
 
-            WhatsAppMsgItem[] items = Messages(bob.Items);
+            WhatsAppMsgItem[] items = Backup.Messages(bob.Items);
             Assert.Equal(3, bob.Items.Count);
             Assert.Equal("Hi Bob", items[0].Body);
             Assert.True(items[0].IsFromMe);
@@ -161,7 +137,7 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
             Assert.Equal("IMG-1.jpg", image.FileName);
             Assert.Equal(Path.Combine(dir, "Media/IMG-1.jpg"), image.Record.localpath);
 
-            WhatsAppMsgItem[] groupItems = Messages(group.Items);
+            WhatsAppMsgItem[] groupItems = Backup.Messages(group.Items);
             Assert.Equal(MsgType.Notice, groupItems[0].MsgType);
             Assert.Equal(MsgNoticeType.GroupCreated, groupItems[0].NoticeType);
             Assert.Equal("Carl", groupItems[1].ContactName);
@@ -173,11 +149,11 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
         [Fact]
         public void StarredMessagesComeWithTheirChatAndAttachment()
         {
-            WhatsAppManager manager = LoadThreads(NewBackup());
+            WhatsAppManager manager = Backup.LoadThreads(false, NewBackup());
 
             AsyncCompletedEventArgs e = Backup.Run(c => manager.StarredMsgList.Load(c, null));
 
-            WhatsAppMsgItem[] starred = Messages(manager.StarredMsgList);
+            WhatsAppMsgItem[] starred = Backup.Messages(manager.StarredMsgList);
             Assert.False(e.Cancelled);
             Assert.Equal(SyncState.LoadCompleted, manager.StarredMsgList.SyncState);
             Assert.Equal(new[] { "Hi Bob", "Look" }, starred.Select(m => m.Body));
@@ -188,7 +164,7 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
         [Fact]
         public void AttachmentPagesHoldEachKindPageByPage()
         {
-            WhatsAppManager manager = LoadThreads(NewBackup());
+            WhatsAppManager manager = Backup.LoadThreads(false, NewBackup());
             manager.SetPerPageCount(AttachmentKind.All, 3);
 
             WhatsAppAttachmentPageList all = manager.GetAttachmentsByKind(AttachmentKind.All);
@@ -219,7 +195,7 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
             byte[] blob = Encoding.ASCII.GetBytes("0123456789xpt\0\u0005file://Media/WhatsApp Images/IMG-1.jpg\u0077\u0002\0 xpt");
             Backup.Sql(Path.Combine(dir, "Databases", "msgstore.db"),
                 "UPDATE messages SET media_name = NULL, media_caption = NULL, thumb_image = @blob WHERE _id = 3", new SQLiteParameter("@blob", blob));
-            WhatsAppThread bob = Thread(LoadThreads(dir), 1);
+            WhatsAppThread bob = Backup.Thread(Backup.LoadThreads(false, dir), 1);
 
             Backup.Run(c => bob.Items.Load(c, null));
 

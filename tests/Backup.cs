@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.SQLite;
 using System.IO;
@@ -61,6 +62,33 @@ namespace JALNERO.SocialApp.WhatsApp.Tests
                 Assert.True(done.Wait(20000), "the task did not complete");
             }
             return result;
+        }
+
+        /// <summary>
+        /// Opens a manager on the folder and loads its chat list.
+        /// </summary>
+        public static WhatsAppManager LoadThreads(bool isIOS, string dir)
+        {
+            WhatsAppManager manager = new WhatsAppManager(dir, isIOS, false);
+            AsyncCompletedEventArgs e = Run(c => manager.Threads.Load(c, null));
+            Assert.Null(e.Error);
+            Assert.False(e.Cancelled);
+            return manager;
+        }
+
+        public static WhatsAppThread Thread(WhatsAppManager manager, int id)
+        {
+            return (WhatsAppThread)manager.Threads.Find(id);
+        }
+
+        public static WhatsAppMsgItem[] Messages(WhatsAppMsgItemList list)
+        {
+            List<WhatsAppMsgItem> items = new List<WhatsAppMsgItem>();
+            foreach (WhatsAppMsgItem item in list)
+            {
+                items.Add(item);
+            }
+            return items.ToArray();
         }
 
         /// <summary>

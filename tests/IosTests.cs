@@ -104,20 +104,6 @@ INSERT INTO Files VALUES ('" + ImageFileId + "', 'AppDomainGroup-group.net.whats
             return dir;
         }
 
-        internal static WhatsAppManager LoadThreads(string dir)
-        {
-            WhatsAppManager manager = new WhatsAppManager(dir, true, false);
-            AsyncCompletedEventArgs e = Backup.Run(c => manager.Threads.Load(c, null));
-            Assert.Null(e.Error);
-            Assert.False(e.Cancelled);
-            return manager;
-        }
-
-        static WhatsAppThread Thread(WhatsAppManager manager, int id)
-        {
-            return (WhatsAppThread)manager.Threads.Find(id);
-        }
-
         static DateTime Since2001(double seconds)
         {
             return new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds).ToLocalTime();
@@ -146,11 +132,11 @@ INSERT INTO Files VALUES ('" + ImageFileId + "', 'AppDomainGroup-group.net.whats
         [Fact]
         public void ChatListNamesMembersFromContactsAndCountsEachChat()
         {
-            WhatsAppManager manager = LoadThreads(NewBackup());
+            WhatsAppManager manager = Backup.LoadThreads(true, NewBackup());
 
             Assert.Equal(SyncState.LoadCompleted, manager.Threads.SyncState);
             Assert.Equal(2, manager.Threads.Count);
-            WhatsAppThread bob = Thread(manager, 1), group = Thread(manager, 2);
+            WhatsAppThread bob = Backup.Thread(manager, 1), group = Backup.Thread(manager, 2);
             Assert.Equal("Bob", bob.ContactName);
             MsgNumber member = bob.Record.numberInfos.Single();
             Assert.Equal("Bob Builder", member.ContactName);
@@ -185,13 +171,13 @@ INSERT INTO Files VALUES ('" + ImageFileId + "', 'AppDomainGroup-group.net.whats
         public void MessagesCarrySenderEventsRecallsAndAttachments()
         {
             string dir = NewBackup();
-            WhatsAppManager manager = LoadThreads(dir);
-            WhatsAppThread bob = Thread(manager, 1), group = Thread(manager, 2);
+            WhatsAppManager manager = Backup.LoadThreads(true, dir);
+            WhatsAppThread bob = Backup.Thread(manager, 1), group = Backup.Thread(manager, 2);
 
             Backup.Run(c => bob.Items.Load(c, null));
             Backup.Run(c => group.Items.Load(c, null));
 
-            WhatsAppMsgItem[] items = AndroidTests.Messages(bob.Items);
+            WhatsAppMsgItem[] items = Backup.Messages(bob.Items);
             Assert.Equal(5, bob.Items.Count);
             Assert.Equal("Hi Bob", items[0].Body);
             Assert.True(items[0].IsFromMe);
@@ -205,7 +191,7 @@ INSERT INTO Files VALUES ('" + ImageFileId + "', 'AppDomainGroup-group.net.whats
             Assert.Equal(MsgNoticeType.Recall, items[3].NoticeType);
             Assert.Equal(SmsSendState.Recall, items[3].SendState);
 
-            WhatsAppMsgItem[] groupItems = AndroidTests.Messages(group.Items);
+            WhatsAppMsgItem[] groupItems = Backup.Messages(group.Items);
             Assert.Equal(MsgNoticeType.GroupCreated, groupItems[0].NoticeType);
             Assert.True(groupItems[0].IsFromMe);
             Assert.Equal(MsgNoticeType.MemberRemoved, groupItems[1].NoticeType);
@@ -221,11 +207,11 @@ INSERT INTO Files VALUES ('" + ImageFileId + "', 'AppDomainGroup-group.net.whats
         [Fact]
         public void StarredMessagesComeWithTheirAttachments()
         {
-            WhatsAppManager manager = LoadThreads(NewBackup());
+            WhatsAppManager manager = Backup.LoadThreads(true, NewBackup());
 
             Backup.Run(c => manager.StarredMsgList.Load(c, null));
 
-            WhatsAppMsgItem[] starred = AndroidTests.Messages(manager.StarredMsgList);
+            WhatsAppMsgItem[] starred = Backup.Messages(manager.StarredMsgList);
             Assert.Equal(SyncState.LoadCompleted, manager.StarredMsgList.SyncState);
             Assert.Equal(new[] { "Hi Ann", "Look" }, starred.Select(m => m.Body));
             Assert.Equal(1, starred[1].ThreadId);
@@ -235,7 +221,7 @@ INSERT INTO Files VALUES ('" + ImageFileId + "', 'AppDomainGroup-group.net.whats
         [Fact]
         public void AttachmentPagesSetTheSenderExceptForPhotosAndVideos()
         {
-            WhatsAppManager manager = LoadThreads(NewBackup());
+            WhatsAppManager manager = Backup.LoadThreads(true, NewBackup());
             manager.SetPerPageCount(AttachmentKind.All, 3);
 
             WhatsAppAttachmentPageList all = manager.GetAttachmentsByKind(AttachmentKind.All);
