@@ -158,9 +158,11 @@ namespace ZALRELIN.Device.Base
     /// </summary>
     public class MsgNumber
     {
+        /// <summary>
+        /// id is the contact's row in its database; nothing here reads it back.
+        /// </summary>
         public MsgNumber(int id, string contactUid, string number, string name)
         {
-            this.Id = id;
             this.ContactUID = contactUid;
             this.Number = number;
             this.ContactName = name;
@@ -170,8 +172,6 @@ namespace ZALRELIN.Device.Base
             : this(id, null, number, name)
         {
         }
-
-        public int Id { get; private set; }
 
         public string ContactUID { get; private set; }
 

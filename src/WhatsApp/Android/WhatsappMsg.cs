@@ -106,8 +106,8 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             record.time = DateTimeUtils.DateTimeFrom1970M((double)Math.Abs(msgtime));
             record.text = StringUtils.TrimAfter(text, '\0');
 
-            // Anything not from the owner is reported as Received.
             record.isfromme = isfromme;
+            // Anything not from the owner is reported as Received.
             if (isfromme)
             {
                 record.sendstate = SmsSendState.Sent;
