@@ -49,8 +49,9 @@ namespace JALNERO.SocialApp
             }
 
             /// <summary>
-            /// The finalizer runs the same release path as Dispose with false. Disposing ignores
-            /// that flag, so both paths clear identical state.
+            /// The finalizer runs the same release path as Dispose with false. Both paths clear
+            /// identical state; only Dispose also disposes the account picture, which the caller
+            /// may still hold after the manager is collected.
             /// </summary>
             ~WhatsAppManager()
             {
@@ -283,6 +284,11 @@ namespace JALNERO.SocialApp
                     this.audioPageList.Clear();
                     this.audioPageList = null;
                 }
+
+                if (dispose && this.CurrentAccount != null && this.CurrentAccount.HeaderImg != null)
+                {
+                    this.CurrentAccount.HeaderImg.Dispose();
+                }
             }
 
             #endregion
@@ -407,7 +413,7 @@ namespace JALNERO.SocialApp
                     if (File.Exists(filePath2) == true)
                     {
                         // Image.FromFile keeps the backup file locked until this image is
-                        // disposed. A load failure jumps to the catch, so the values read above
+                        // disposed, which Dispose does. A load failure jumps to the catch, so the values read above
                         // are lost and CurrentAccount stays unset.
                         accountInfo.HeaderImg = Image.FromFile(filePath2);
                     }

@@ -164,7 +164,7 @@ namespace JALNERO.SocialApp
 
             public bool IsSynchronized
             {
-                get { return true; }
+                get { return false; }
             }
 
             public object SyncRoot
@@ -597,7 +597,7 @@ namespace JALNERO.SocialApp
 
             public bool IsSynchronized
             {
-                get { return true; }
+                get { return false; }
             }
 
             public object SyncRoot

@@ -115,6 +115,19 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
         }
 
         [Fact]
+        public void ChatListWithoutItsTableFails()
+        {
+            string dir = NewBackup();
+            Backup.Sql(Path.Combine(dir, "Databases", "msgstore.db"), "DROP TABLE chat_list");
+            WhatsAppManager manager = new WhatsAppManager(dir, false, false);
+
+            AsyncCompletedEventArgs e = Backup.Run(c => manager.Threads.Load(c, null));
+
+            Assert.True(e.Cancelled);
+            Assert.Equal(SyncState.Failed, manager.Threads.SyncState);
+        }
+
+        [Fact]
         public void MessagesOfAChatCarryTextSenderDirectionAndMedia()
         {
             string dir = NewBackup();
@@ -159,6 +172,29 @@ INSERT INTO media_info VALUES ('Media/WhatsApp Images/IMG-1.jpg', 'Media/IMG-1.j
             Assert.Equal(new[] { "Hi Bob", "Look" }, starred.Select(m => m.Body));
             Assert.All(starred, m => Assert.Equal(1, m.ThreadId));
             Assert.Equal("IMG-1.jpg", ((WhatsAppAttachment)starred[1].Attachments[0]).FileName);
+        }
+
+        [Fact]
+        public void MessagesAndStarredLoadWhenTheContactLookupFails()
+        {
+            string dir = NewBackup();
+            Backup.Sql(Path.Combine(dir, "Databases", "wa.db"), "ALTER TABLE wa_contacts DROP COLUMN wa_name");
+            Backup.Sql(Path.Combine(dir, "Databases", "msgstore.db"), "UPDATE messages SET starred = 1 WHERE _id = 5");
+            WhatsAppManager manager = Backup.LoadThreads(false, dir);
+            WhatsAppThread group = Backup.Thread(manager, 2);
+
+            Backup.Run(c => group.Items.Load(c, null));
+            Backup.Run(c => manager.StarredMsgList.Load(c, null));
+
+            Assert.Equal(4, group.Items.Count);
+            Assert.Equal("Hello all", ((WhatsAppMsgItem)group.Items[1]).Body);
+            Assert.Equal(new[] { "Hi Bob", "Look", "Hello all" }, Backup.Messages(manager.StarredMsgList).Select(m => m.Body));
+        }
+
+        [Fact]
+        public void LoadsWaitingOnAnotherLoadEndWhenItFails()
+        {
+            Backup.LoadWhileAnotherLoadEnds(Backup.LoadThreads(false, NewBackup()), SyncState.Cancelled);
         }
 
         [Fact]

@@ -76,6 +76,25 @@ namespace JALNERO.SocialApp.WhatsApp.Tests
             return manager;
         }
 
+        /// <summary>
+        /// Marks chat 1's messages and the starred list as being loaded by another task, starts a
+        /// load of each, and waits for it to complete once that other load ends in the given state.
+        /// </summary>
+        public static void LoadWhileAnotherLoadEnds(WhatsAppManager manager, SyncState end)
+        {
+            WhatsAppThread thread = Thread(manager, 1);
+            IAsyncTask other = null;
+            Run(c => other = thread.Items.Load(c, null));
+            thread.LoadTask = other;
+            thread.Items.SyncState = SyncState.Loading;
+            manager.StarredMsgList.SyncState = SyncState.Loading;
+
+            System.Threading.Tasks.Task.Delay(300).ContinueWith(t => thread.Items.SyncState = end);
+            Run(c => thread.Items.Load(c, null));
+            System.Threading.Tasks.Task.Delay(300).ContinueWith(t => manager.StarredMsgList.SyncState = end);
+            Run(c => manager.StarredMsgList.Load(c, null));
+        }
+
         public static WhatsAppThread Thread(WhatsAppManager manager, int id)
         {
             return (WhatsAppThread)manager.Threads.Find(id);

@@ -157,14 +157,20 @@ INSERT INTO Files VALUES ('" + ImageFileId + "', 'AppDomainGroup-group.net.whats
         }
 
         [Fact]
-        public void FolderWithoutTheChatDatabaseFails()
+        public void ChatListFailsWithoutTheChatDatabaseOrOnAQueryError()
         {
-            WhatsAppManager manager = new WhatsAppManager(Backup.NewFolder(), true, false);
+            string broken = NewBackup();
+            Backup.Sql(Hashed(broken, ChatStorage), "ALTER TABLE ZWAMESSAGE DROP COLUMN ZSTARRED");
 
-            AsyncCompletedEventArgs e = Backup.Run(c => manager.Threads.Load(c, null));
+            foreach (string dir in new[] { Backup.NewFolder(), broken })
+            {
+                WhatsAppManager manager = new WhatsAppManager(dir, true, false);
 
-            Assert.True(e.Cancelled);
-            Assert.Equal(SyncState.Failed, manager.Threads.SyncState);
+                AsyncCompletedEventArgs e = Backup.Run(c => manager.Threads.Load(c, null));
+
+                Assert.True(e.Cancelled);
+                Assert.Equal(SyncState.Failed, manager.Threads.SyncState);
+            }
         }
 
         [Fact]
@@ -205,6 +211,27 @@ INSERT INTO Files VALUES ('" + ImageFileId + "', 'AppDomainGroup-group.net.whats
         }
 
         [Fact]
+        public void MessageAndStarredLoadsFailWithoutTheChatDatabase()
+        {
+            string dir = NewBackup();
+            WhatsAppManager manager = Backup.LoadThreads(true, dir);
+            WhatsAppThread bob = Backup.Thread(manager, 1);
+            File.Delete(Hashed(dir, ChatStorage));
+
+            Assert.True(Backup.Run(c => bob.Items.Load(c, null)).Cancelled);
+            Assert.True(Backup.Run(c => manager.StarredMsgList.Load(c, null)).Cancelled);
+
+            Assert.Equal(SyncState.Failed, bob.Items.SyncState);
+            Assert.Equal(SyncState.Failed, manager.StarredMsgList.SyncState);
+        }
+
+        [Fact]
+        public void LoadsWaitingOnAnotherLoadEndWhenItFails()
+        {
+            Backup.LoadWhileAnotherLoadEnds(Backup.LoadThreads(true, NewBackup()), SyncState.Failed);
+        }
+
+        [Fact]
         public void StarredMessagesComeWithTheirAttachments()
         {
             WhatsAppManager manager = Backup.LoadThreads(true, NewBackup());
@@ -221,7 +248,10 @@ INSERT INTO Files VALUES ('" + ImageFileId + "', 'AppDomainGroup-group.net.whats
         [Fact]
         public void AttachmentPagesSetTheSenderExceptForPhotosAndVideos()
         {
-            WhatsAppManager manager = Backup.LoadThreads(true, NewBackup());
+            string dir = NewBackup();
+            // A photo message whose media row is missing.
+            Backup.Sql(Hashed(dir, ChatStorage), "INSERT INTO ZWAMESSAGE (Z_PK, ZCHATSESSION, ZSORT, ZMESSAGETYPE, ZMEDIAITEM) VALUES (12, 1, 6, 1, 9)");
+            WhatsAppManager manager = Backup.LoadThreads(true, dir);
             manager.SetPerPageCount(AttachmentKind.All, 3);
 
             WhatsAppAttachmentPageList all = manager.GetAttachmentsByKind(AttachmentKind.All);

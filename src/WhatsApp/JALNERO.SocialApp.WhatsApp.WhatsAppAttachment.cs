@@ -146,14 +146,14 @@ namespace JALNERO.SocialApp.WhatsApp
         }
 
         /// <summary>
-        /// Reports synchronized, but no method here locks; callers sharing the list across threads
-        /// must lock SyncRoot themselves.
+        /// No method here locks, so callers sharing the list across threads must lock SyncRoot
+        /// themselves.
         /// </summary>
         public bool IsSynchronized
         {
             get
             {
-                return true;
+                return false;
             }
         }
 

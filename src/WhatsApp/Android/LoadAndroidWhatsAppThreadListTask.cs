@@ -39,10 +39,10 @@ namespace JALNERO.SocialApp.WhatsApp.Android
         /// <returns></returns>
         protected override bool OnWork(object workUserState)
         {
-            // Any failure inside LoadData is traced rather than thrown, so the result only
-            // reflects cancellation, not whether loading succeeded.
+            // Any failure inside LoadData is traced rather than thrown and leaves the list Failed,
+            // which is reported like a cancel.
             LoadData();            
-            return !IsCancelled;
+            return !IsCancelled && manager.Threads.SyncState != SyncState.Failed;
         }
 
         /// <summary>
@@ -139,14 +139,15 @@ namespace JALNERO.SocialApp.WhatsApp.Android
                         manager.OthersAttachments.Count = dal.GetAttachmentTotalCountByKind(AttachmentKind.Others);
                     }
 
-                    // If an exception escapes above, SyncState stays Loading, since this line is
-                    // never reached.
+                    // If an exception escapes above, this line is never reached and the catch sets
+                    // Failed instead.
                     manager.Threads.SyncState = (IsCancelled ? SyncState.Cancelled : SyncState.LoadCompleted);
                 }
                 catch (Exception ex)
                 {
                     System.Diagnostics.Trace.WriteLine(ex.Message, "LoadAndroidWAB");
                     System.Diagnostics.Trace.WriteLine(ex.StackTrace);
+                    manager.Threads.SyncState = SyncState.Failed;
                 }
             }
         }

@@ -53,9 +53,8 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             // twice.
             if (manager.StarredMsgList.SyncState == SyncState.Loading)
             {
-                // The wait ends only on LoadCompleted or cancel; a Cancelled outcome from the
-                // other load leaves this loop waiting until this task is cancelled.
-                while (manager.StarredMsgList.SyncState != SyncState.LoadCompleted && !IsCancelled)
+                // The wait ends when the other load ends, however it ends, or on cancel.
+                while (manager.StarredMsgList.SyncState == SyncState.Loading && !IsCancelled)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }

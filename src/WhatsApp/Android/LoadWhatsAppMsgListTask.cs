@@ -36,9 +36,10 @@ namespace JALNERO.SocialApp.WhatsApp.Android
         /// <returns></returns>
         protected override bool OnWork(object workUserState)
         {
-            // Returns true when not cancelled even if the load failed and was only traced.
+            // A load that failed, and was only traced, leaves the list Failed and is reported like
+            // a cancel.
             LoadMsgList();
-            return !IsCancelled;
+            return !IsCancelled && thread.Items.SyncState != SyncState.Failed;
         }
 
         #endregion
@@ -54,14 +55,16 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             // and waits, polling once a second, instead of reading the database a second time.
             if (thread.Items.SyncState == SyncState.Loading && thread.LoadTask != null)
             {
-                thread.LoadTask.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(LoadTask_ProgressChanged);
+                IAsyncTask loadTask = thread.LoadTask;
+                loadTask.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(LoadTask_ProgressChanged);
 
-                // The wait ends only on LoadCompleted or this task's own cancel; if the other task
-                // ends as Cancelled, this loop keeps waiting until this task is cancelled.
-                while (thread.Items.SyncState != SyncState.LoadCompleted && !IsCancelled)
+                // The wait ends when the other task's load ends, however it ends, or on this
+                // task's own cancel; then this task stops relaying its progress.
+                while (thread.Items.SyncState == SyncState.Loading && !IsCancelled)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }
+                loadTask.ProgressChanged -= new System.ComponentModel.ProgressChangedEventHandler(LoadTask_ProgressChanged);
                 return;
             }
 
@@ -72,6 +75,7 @@ namespace JALNERO.SocialApp.WhatsApp.Android
 
             thread.Items.Clear();
 
+            bool failed = false;
             try
             {
                 using (WhatsAppDAL dal = new WhatsAppDAL(thread.Owner.BackupDirWithUDID))
@@ -123,11 +127,11 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine(ex.StackTrace, "LoadMsgList");
+                failed = true;
             }
 
-            // Runs after errors too, so a failed load still ends as LoadCompleted and releases
-            // LoadTask.
-            thread.Items.SyncState = (IsCancelled ? SyncState.Cancelled : SyncState.LoadCompleted);
+            // Runs after errors too, so a failed load ends as Failed and releases LoadTask.
+            thread.Items.SyncState = (IsCancelled ? SyncState.Cancelled : (failed ? SyncState.Failed : SyncState.LoadCompleted));
             thread.LoadTask = null;
         }
 

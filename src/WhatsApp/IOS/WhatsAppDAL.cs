@@ -847,6 +847,11 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
                 }
                 WhatsappAttachment ser = helper.ExecuteDataItem<WhatsappAttachment>(WhatsappMsgSql.SelectKindAttachments_Step2,
                     new SQLiteParameter("mediaid", wa.id));
+                // A media id with no media row is skipped.
+                if (ser == null)
+                {
+                    continue;
+                }
                 // The step 2 query reads only the media table, so chat, message type and date are
                 // copied from the step 1 row.
                 ser.chatid = wa.chatid;
@@ -922,6 +927,10 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
                 }
                 WhatsappAttachment ser = helper.ExecuteDataItem<WhatsappAttachment>(WhatsappMsgSql.SelectKindAttachments_Step2,
                     new SQLiteParameter("mediaid", wa.id));
+                if (ser == null)
+                {
+                    continue;
+                }
                 ser.chatid = wa.chatid;
                 ser.msgtype = wa.msgtype;
                 ser.createtime = wa.createtime;

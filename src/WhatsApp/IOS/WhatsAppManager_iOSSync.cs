@@ -110,6 +110,8 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
                 catch (Exception ex)
                 {
                     Trace.WriteLine(ex.StackTrace, "LoadiOSWAB");
+                    owner.SyncState = SyncState.Failed;
+                    return false;
                 }
                 owner.SyncState = SyncState.Sucess;
             }
@@ -151,19 +153,20 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
         {
             LoadMsgList();
 
-            return !IsCancelled;
+            return !IsCancelled && this.thread.Items.SyncState != SyncState.Failed;
         }
 
         private void LoadMsgList()
         {
             if (this.thread.Items.SyncState == SyncState.Loading && this.thread.LoadTask != null)
             {
-                ((ISyncTaskEvents)this.thread.LoadTask).ProgressChanged +=
-                    new ProgressChangedEventHandler(LoadTask_ProgressChanged);
-                while (this.thread.Items.SyncState != SyncState.Sucess && !IsCancelled)
+                ISyncTaskEvents loadTask = (ISyncTaskEvents)this.thread.LoadTask;
+                loadTask.ProgressChanged += new ProgressChangedEventHandler(LoadTask_ProgressChanged);
+                while (this.thread.Items.SyncState == SyncState.Loading && !IsCancelled)
                 {
                     Thread.Sleep(1000);
                 }
+                loadTask.ProgressChanged -= new ProgressChangedEventHandler(LoadTask_ProgressChanged);
                 return;
             }
 
@@ -176,7 +179,11 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
             using (WhatsAppDAL dal = new WhatsAppDAL(this.thread.Owner.BackupDirWithUDID, this.thread.Owner.IsWABusiness))
             {
                 if (!dal.Exists)
+                {
+                    this.thread.Items.SyncState = SyncState.Failed;
+                    this.thread.LoadTask = null;
                     return;
+                }
                 try
                 {
 
@@ -305,14 +312,14 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
         {
             LoadMsgList();
 
-            return !IsCancelled;
+            return !IsCancelled && manager.StarredMsgList.SyncState != SyncState.Failed;
         }
 
         private void LoadMsgList()
         {
             if (manager.StarredMsgList.SyncState == SyncState.Loading)
             {
-                while (manager.StarredMsgList.SyncState != SyncState.Sucess && !IsCancelled)
+                while (manager.StarredMsgList.SyncState == SyncState.Loading && !IsCancelled)
                 {
                     Thread.Sleep(1000);
                 }
@@ -326,7 +333,10 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
             using (WhatsAppDAL dal = new WhatsAppDAL(manager.BackupDirWithUDID, manager.IsWABusiness))
             {
                 if (!dal.Exists)
+                {
+                    manager.StarredMsgList.SyncState = SyncState.Failed;
                     return;
+                }
 
                 try
                 {
@@ -396,7 +406,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
 
             LoadData();
 
-            return base.OnWork(workUserState);
+            return base.OnWork(workUserState) && owner.IsPageLoaded(pageId);
         }
 
         private void LoadData()
