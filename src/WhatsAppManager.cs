@@ -413,8 +413,8 @@ namespace JALNERO.SocialApp
                     if (File.Exists(filePath2) == true)
                     {
                         // Image.FromFile keeps the backup file locked until this image is
-                        // disposed, which Dispose does. A load failure jumps to the catch, so the values read above
-                        // are lost and CurrentAccount stays unset.
+                        // disposed, which Dispose does. A load failure jumps to the catch, so the
+                        // values read above are lost and CurrentAccount stays unset.
                         accountInfo.HeaderImg = Image.FromFile(filePath2);
                     }
                     this.CurrentAccount = accountInfo;
