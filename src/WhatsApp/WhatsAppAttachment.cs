@@ -127,7 +127,7 @@ namespace JALNERO.SocialApp.WhatsApp
         {
             get
             {
-                return (IAttachment)this.list[index];
+                return this.list[index];
             }
         }
 
@@ -172,7 +172,7 @@ namespace JALNERO.SocialApp.WhatsApp
 
         public IEnumerator GetEnumerator()
         {
-            return (IEnumerator)this.list.GetEnumerator();
+            return this.list.GetEnumerator();
         }
 
         public event DataItemChangeEventHandler ItemChanged;
@@ -324,7 +324,7 @@ namespace JALNERO.SocialApp.WhatsApp
         {
             get
             {
-                return this.record.@extension;
+                return this.record.extension;
             }
         }
 
@@ -469,7 +469,7 @@ namespace JALNERO.SocialApp.WhatsApp
                 {
                     // Opus and webp main files are never handed to FileMediaHelper for thumbnails,
                     // so these types get null when no thumbnail source exists.
-                    if (this.record.@extension == "opus" || this.record.@extension == "webp")
+                    if (this.record.extension == "opus" || this.record.extension == "webp")
                         return null;
                     return new FileMediaHelper(this.record.localpath, GetMimeType(this.record.mediaType, this.record.mimeType, this.record.path)).GetThumbnail(storage, resolution, completed, userState);
                 }
@@ -512,7 +512,7 @@ namespace JALNERO.SocialApp.WhatsApp
                     }
                     if (image == null && File.Exists(record.localpath))
                     {
-                        if (record.@extension != "opus" && record.@extension != "webp")
+                        if (record.extension != "opus" && record.extension != "webp")
                             image = new FileMediaHelper(record.localpath, GetMimeType(record.mediaType, record.mimeType, record.path)).GetThumbnailImage(resolution);
                     }
                 }

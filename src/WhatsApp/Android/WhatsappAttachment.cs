@@ -62,7 +62,7 @@ namespace JALNERO.SocialApp.WhatsApp.Android
                 record.RecoveryState = RecoveryDataItemState.Invalid;
             }
 
-            record.createTime = DateTimeUtils.DateTimeFrom1970M((double)Math.Abs(this.createtime));
+            record.createTime = DateTimeUtils.DateTimeFrom1970M(Math.Abs(this.createtime));
             // duration is whole seconds, so 90 gives 00:01:30.
             record.duration = TimeSpan.FromSeconds(this.duration);
 

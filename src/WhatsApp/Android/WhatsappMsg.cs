@@ -103,7 +103,7 @@ namespace JALNERO.SocialApp.WhatsApp.Android
                 record.RecoveryState = RecoveryDataItemState.Invalid;
             }
             // msgtime is read as milliseconds since 1970, as chat times are.
-            record.time = DateTimeUtils.DateTimeFrom1970M((double)Math.Abs(msgtime));
+            record.time = DateTimeUtils.DateTimeFrom1970M(Math.Abs(msgtime));
             record.text = StringUtils.TrimAfter(text, '\0');
 
             record.isfromme = isfromme;

@@ -160,7 +160,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
         {
             if (this.thread.Items.SyncState == SyncState.Loading && this.thread.LoadTask != null)
             {
-                ISyncTaskEvents loadTask = (ISyncTaskEvents)this.thread.LoadTask;
+                ISyncTaskEvents loadTask = this.thread.LoadTask;
                 loadTask.ProgressChanged += new ProgressChangedEventHandler(LoadTask_ProgressChanged);
                 while (this.thread.Items.SyncState == SyncState.Loading && !IsCancelled)
                 {
