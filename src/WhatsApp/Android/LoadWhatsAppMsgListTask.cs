@@ -103,7 +103,7 @@ namespace JALNERO.SocialApp.WhatsApp.Android
                         if (item.Value != 0)
                         {
                             string caption = string.Empty;
-                            WhatsAppAttachment attach = GetAttachment(msg.Id, (int)msg.MsgType, dal, ref caption);
+                            WhatsAppAttachment attach = GetAttachment(msg.Id, msg.MsgType, dal, ref caption);
                             if (attach != null)
                             {
                                 msg.Attachments.Add(attach);                                                              
@@ -144,10 +144,10 @@ namespace JALNERO.SocialApp.WhatsApp.Android
         /// <param name="dal">The dal.</param>
         /// <param name="caption">The caption.</param>
         /// <returns></returns>
-        private WhatsAppAttachment GetAttachment(int id, int attachType, WhatsAppDAL dal, ref string caption)
+        private WhatsAppAttachment GetAttachment(int id, MsgType attachType, WhatsAppDAL dal, ref string caption)
         {           
             // The combined attachment list is searched first; the per-kind list is searched only
-            // on a miss, chosen by message type: 2 photo, 3 audio, 4 video, anything else others.
+            // on a miss, chosen by message type: image, voice, video, anything else others.
             var dicValues = thread.Owner.Attachments.GetAttachmentList();
             var item = GetAttachment(dicValues, id);
 
@@ -155,13 +155,13 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             {
                 switch (attachType)
                 {
-                    case 2:
+                    case MsgType.Image:
                         dicValues = thread.Owner.PhotoAttachments.GetAttachmentList();
                         break;
-                    case 3:
+                    case MsgType.Voice:
                         dicValues = thread.Owner.AudioAttachments.GetAttachmentList();
                         break;
-                    case 4:
+                    case MsgType.Video:
                         dicValues = thread.Owner.VideoAttachments.GetAttachmentList();
                         break;
                     default:

@@ -111,9 +111,9 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
         }
 
         /// <summary>
-        /// Builds one thread record per chat session. A group chat (chattype other than 0) gets all
-        /// its members as numbers, and a one-to-one chat gets only its partner. Any exception ends
-        /// the scan and the partial list is returned.
+        /// Builds one thread record per chat session. A group chat (chattype other than Friend) gets
+        /// all its members as numbers, and a one-to-one chat gets only its partner. Any exception
+        /// ends the scan and the partial list is returned.
         /// </summary>
         public List<BaseWhatsappMsgThreadRecord> GetThreads()
         {
@@ -135,7 +135,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
                     }
 
                     MsgNumberList numberList = newItem.numberInfos;
-                    if (chat.chattype != 0)
+                    if (chat.chattype != SmsChatType.Friend)
                     {
                         List<MsgNumber> members = contactDAL.GetChatMembers(chat.id);
                         foreach (MsgNumber member in members)
