@@ -25,7 +25,7 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             this.manager = manager;
         }
 
-        #endregion IConstructor
+        #endregion Constructor
 
         #region AsyncTask Members
 

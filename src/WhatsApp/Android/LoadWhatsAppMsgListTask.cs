@@ -25,7 +25,7 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             thread = owner;
         }
 
-        #endregion IConstructor
+        #endregion Constructor
 
         #region AsyncTask Members
 
