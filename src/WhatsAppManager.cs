@@ -305,10 +305,10 @@ namespace JALNERO.SocialApp
                 try
                 {
                     // 获取 xml 的文件路径
-                    string[] arraryPath = Directory.GetFiles(Path.Combine(this.BackupDirWithUDID, "Databases"), "*.xml", SearchOption.AllDirectories);
+                    string[] xmlPaths = Directory.GetFiles(Path.Combine(this.BackupDirWithUDID, "Databases"), "*.xml", SearchOption.AllDirectories);
 
                     string xmlFilePath = String.Empty;
-                    foreach (var path in arraryPath)
+                    foreach (var path in xmlPaths)
                     {
                         if (Path.GetFileName(path).ToLower().Contains("_preferences_light"))
                         {
@@ -327,7 +327,7 @@ namespace JALNERO.SocialApp
                         //读取 xml 文件
                         xmlDoc.Load(xmlFilePath);
                         //包含 3 个属性
-                        int node3is = 0;
+                        int foundKeys = 0;
                         XmlNode rootNode = xmlDoc.DocumentElement;
                         foreach (XmlNode xNode in rootNode.ChildNodes)
                         {   //获得第一个属性值与相关属性值的值
@@ -338,22 +338,22 @@ namespace JALNERO.SocialApp
                             {
                                 case "my_current_status":
                                     accountInfo.StatusText = xNode.InnerText;
-                                    node3is++;
+                                    foundKeys++;
                                     break;
                                 case "registration_jid":
                                     // The number is stored with a leading "+" and the raw text.
                                     // For example, "8613800000000" becomes "+8613800000000".
                                     accountInfo.PhoneNumber = "+" + xNode.InnerText;
-                                    node3is++;
+                                    foundKeys++;
                                     break;
                                 case "push_name":
-                                    node3is++;
+                                    foundKeys++;
                                     accountInfo.FullUserName = xNode.InnerText; break;
                             }
                             // The counter goes up once for each of the three keys it finds, and a
                             // repeated key also counts. The loop stops early once the counter
                             // reaches three.
-                            if (node3is >= 3)
+                            if (foundKeys >= 3)
                             {//不需要继续获取下去了
                                 break;
                             }
@@ -376,11 +376,11 @@ namespace JALNERO.SocialApp
             {
                 try
                 {
-                    string thumbPath50_ = isWAB ? "681840b90e793135c38aafed9c9694011cfe95e0" : "be7e71b773c6d7d4114a8acf0529f623f3884bfb";
-                    string webThumbPath50_ = isWAB ? "7b1d797c27bbc4d61e99e523260a2acac24754f5" : "df40ecf80230f659346084bc556ce96b0646eb2f";
+                    string preferencesHash = isWAB ? "681840b90e793135c38aafed9c9694011cfe95e0" : "be7e71b773c6d7d4114a8acf0529f623f3884bfb";
+                    string pictureHash = isWAB ? "7b1d797c27bbc4d61e99e523260a2acac24754f5" : "df40ecf80230f659346084bc556ce96b0646eb2f";
 
                     AccountInfo accountInfo = new AccountInfo();
-                    string filePath = Path.Combine(Path.Combine(this.BackupDirWithUDID, thumbPath50_.Substring(0, 2)), thumbPath50_);
+                    string filePath = Path.Combine(Path.Combine(this.BackupDirWithUDID, preferencesHash.Substring(0, 2)), preferencesHash);
                     if (File.Exists(filePath) == true)
                     {
                         var xmlObj = NSPropertyList.FromFile(filePath);
@@ -409,13 +409,13 @@ namespace JALNERO.SocialApp
                         }
                     }
 
-                    string filePath2 = Path.Combine(Path.Combine(this.BackupDirWithUDID, webThumbPath50_.Substring(0, 2)), webThumbPath50_);
-                    if (File.Exists(filePath2) == true)
+                    string picturePath = Path.Combine(Path.Combine(this.BackupDirWithUDID, pictureHash.Substring(0, 2)), pictureHash);
+                    if (File.Exists(picturePath) == true)
                     {
                         // Image.FromFile keeps the backup file locked until this image is
                         // disposed, which Dispose does. A load failure jumps to the catch, so the
                         // values read above are lost and CurrentAccount stays unset.
-                        accountInfo.HeaderImg = Image.FromFile(filePath2);
+                        accountInfo.HeaderImg = Image.FromFile(picturePath);
                     }
                     this.CurrentAccount = accountInfo;
                 }

@@ -90,11 +90,11 @@ namespace JALNERO.SocialApp.WhatsApp
         /// </summary>
         public IAttachment Find(object id)
         {
-            foreach (WhatsAppAttachment attachement in this.list)
+            foreach (WhatsAppAttachment attachment in this.list)
             {
-                if (attachement.Id == (int)id)
+                if (attachment.Id == (int)id)
                 {
-                    return attachement;
+                    return attachment;
                 }
             }
             return null;

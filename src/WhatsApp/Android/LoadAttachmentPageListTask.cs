@@ -32,7 +32,7 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             threadIdDic = new Dictionary<string, int>();
         }
 
-        #endregion IConstructor
+        #endregion Constructor
 
         #region AsyncTask Members
 
@@ -150,10 +150,10 @@ namespace JALNERO.SocialApp.WhatsApp.Android
                 int count = owner.Manager.attachmentList.Count;
                 for (int j = 0; j < count; j++)
                 {
-                    WhatsAppAttachment attach1 = owner.Manager.attachmentList[j];
-                    if (attach1.Id == attachId)
+                    WhatsAppAttachment candidate = owner.Manager.attachmentList[j];
+                    if (candidate.Id == attachId)
                     {
-                        attach = attach1;
+                        attach = candidate;
                         break;
                     }
                 }
@@ -166,6 +166,6 @@ namespace JALNERO.SocialApp.WhatsApp.Android
             return attach;
         }
 
-        #endregion Hepler Methods
+        #endregion Internal Methods
     }
 }

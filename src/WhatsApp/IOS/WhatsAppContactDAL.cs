@@ -51,11 +51,11 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
         public IList<BaseWhatsappContactRecord> GetItems()
         {
             List<BaseWhatsappContactRecord> list = new List<BaseWhatsappContactRecord>();
-            List<ContactItem> list2 = this.helper.ExecuteDataList<ContactItem>(selectContactItems);
-            foreach (ContactItem current in list2)
+            List<ContactItem> items = this.helper.ExecuteDataList<ContactItem>(selectContactItems);
+            foreach (ContactItem item in items)
             {
                 BaseWhatsappContactRecord record = new BaseWhatsappContactRecord();
-                current.Fill(record);
+                item.Fill(record);
                 list.Add(record);
             }
             return list;

@@ -18,8 +18,8 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
         SqliteHelper helper;
         SqliteHelper manifestHelper = null;
         bool isWAB = false;
-        string domain;
-        string domain2;
+        string groupDomain;
+        string appDomain;
         bool isCancel;
         ContactDAL contactDAL;
 
@@ -35,15 +35,15 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
             {
                 dbPath = GetFilePath(backupDirWithUDID, "724bd3b98b18518b455a87c1f3ac3a0d189c4466");
                 preferencePath = GetFilePath(backupDirWithUDID, "d7246a707f51dd" + "f8b17ee2dddabd9e0a4da5c552");
-                domain = "AppDomainGroup-group.net.whatsapp.WhatsAppSMB.shared";
-                domain2 = "AppDomain-net.whatsapp.WhatsAppSMB";
+                groupDomain = "AppDomainGroup-group.net.whatsapp.WhatsAppSMB.shared";
+                appDomain = "AppDomain-net.whatsapp.WhatsAppSMB";
             }
             else
             {
                 dbPath = GetFilePath(backupDirWithUDID, "7c7fba66680ef796b916b067077cc246adacf01d");
                 preferencePath = GetFilePath(backupDirWithUDID, "b8548dc30aa1030d" + "f0ce18ef08b882cf7ab5212f");
-                domain = "AppDomainGroup-group.net.whatsapp.WhatsApp.shared";
-                domain2 = "AppDomain-net.whatsapp.WhatsApp";
+                groupDomain = "AppDomainGroup-group.net.whatsapp.WhatsApp.shared";
+                appDomain = "AppDomain-net.whatsapp.WhatsApp";
             }
 
             // The manifest database is optional. Without it, attachment lookup relies only on
@@ -205,10 +205,10 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
         {
             if (!string.IsNullOrEmpty(picturepath))
             {
-                var thumb = GetFilePath(backupDirWithUDID, ComputeFileHash(domain, picturepath + ".thumb"));
+                var thumb = GetFilePath(backupDirWithUDID, ComputeFileHash(groupDomain, picturepath + ".thumb"));
                 if (!File.Exists(thumb))
                 {
-                    thumb = GetFilePath(backupDirWithUDID, ComputeFileHash(domain, picturepath + ".jpg"));
+                    thumb = GetFilePath(backupDirWithUDID, ComputeFileHash(groupDomain, picturepath + ".jpg"));
                 }
                 if (File.Exists(thumb))
                 {
@@ -547,11 +547,11 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
         /// </summary>
         bool GetLocalPath(string devicepath, ref string path)
         {
-            string filehash = ComputeFileHash(domain, devicepath);                        
+            string filehash = ComputeFileHash(groupDomain, devicepath);                        
             path = GetFilePath(backupDirWithUDID, filehash);
             if (string.IsNullOrEmpty(path))
             {
-                filehash = ComputeFileHash(domain2, devicepath);
+                filehash = ComputeFileHash(appDomain, devicepath);
                 path = GetFilePath(backupDirWithUDID, filehash);
             }
             if (!string.IsNullOrEmpty(path))

@@ -64,7 +64,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
                     List<BaseWhatsappMsgThreadRecord> chatList = dal.GetThreads();
                     int total = chatList.Count;
                     int k = 0;
-                    foreach (BaseWhatsappMsgThreadRecord o in chatList)
+                    foreach (BaseWhatsappMsgThreadRecord record in chatList)
                     {
                         ++k;
                         if (IsCancelled)
@@ -74,15 +74,15 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
                         }
                         try
                         {
-                            WhatsAppThread thread = new WhatsAppThread(owner.Owner, o);
-                            int number1 = dal.GetMsgCount(thread.Id);
-                            thread.Items.Count = number1;
-                            owner.Owner.MsgCount += number1;
+                            WhatsAppThread thread = new WhatsAppThread(owner.Owner, record);
+                            int itemCount = dal.GetMsgCount(thread.Id);
+                            thread.Items.Count = itemCount;
+                            owner.Owner.MsgCount += itemCount;
                             owner.Add(thread);
                         }
                         catch (Exception ex)
                         {
-                            Trace.WriteLine(string.Format("iOS ChatName: {0}, Id: {1} ", o.chatName, o.id));
+                            Trace.WriteLine(string.Format("iOS ChatName: {0}, Id: {1} ", record.chatName, record.id));
                             Trace.WriteLine("iOSThread GetMsgCount error: " + ex.Message);
                         }
                         OnProgress(5 + k * 80 / total);
@@ -520,7 +520,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
             record.flag = flag;
             record.groupid = groupid;
             record.lastmsgid = lastmsgid;
-            record.time = IDateTimeHelper.Convert2DT(time);
+            record.time = DateTimeHelper.Convert2DT(time);
             record.snippet = snippet;
             record.hidden = hidden != 0;
         }  
@@ -550,7 +550,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
         }
     }
 
-    static class IDateTimeHelper
+    static class DateTimeHelper
     {
         public static DateTime Convert2DT(string timeStr)
         {
@@ -769,7 +769,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
                 record.tonumber = toJID;
             }
             record.parentmsgid = parentmsgid;
-            record.time = IDateTimeHelper.Convert2DT(msgtime);
+            record.time = DateTimeHelper.Convert2DT(msgtime);
             record.sort = sort;
             record.stanzaid = stanzaid;
             record.text = text;
@@ -851,7 +851,7 @@ namespace JALNERO.SocialApp.WhatsApp.IOS
             record.path = attachmentpath;
             record.attachmenturl = attachmenturl;
             record.authorname = authorname;
-            record.createTime = record.modifiedTime = IDateTimeHelper.Convert2DT(createtime);
+            record.createTime = record.modifiedTime = DateTimeHelper.Convert2DT(createtime);
             record.latitude = latitude;
             record.longitude = longitude;
             record.thumbpath = thumbpath;
