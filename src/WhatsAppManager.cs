@@ -381,18 +381,18 @@ namespace JALNERO.SocialApp
 
                     AccountInfo accountInfo = new AccountInfo();
                     string filePath = Path.Combine(Path.Combine(this.BackupDirWithUDID, preferencesHash.Substring(0, 2)), preferencesHash);
-                    if (File.Exists(filePath) == true)
+                    if (File.Exists(filePath))
                     {
                         var xmlObj = NSPropertyList.FromFile(filePath);
-                        if (xmlObj.ContentDict.ContainsKey("FullUserName") == true)
+                        if (xmlObj.ContentDict.ContainsKey("FullUserName"))
                         {
                             accountInfo.FullUserName = xmlObj.ContentDict.TryGetValue<String>("FullUserName", "");
                         }
-                        if (xmlObj.ContentDict.ContainsKey("CurrentStatusText") == true)
+                        if (xmlObj.ContentDict.ContainsKey("CurrentStatusText"))
                         {
                             accountInfo.StatusText = xmlObj.ContentDict.TryGetValue<String>("CurrentStatusText", "");
                         }
-                        if (xmlObj.ContentDict.ContainsKey("LastOwnJabberID") == true)
+                        if (xmlObj.ContentDict.ContainsKey("LastOwnJabberID"))
                         {
                             // A JID such as "15551234567@s" becomes "+15551234567". If there is no
                             // '@', or it is the first character, the raw JID is kept with no "+".
@@ -410,7 +410,7 @@ namespace JALNERO.SocialApp
                     }
 
                     string picturePath = Path.Combine(Path.Combine(this.BackupDirWithUDID, pictureHash.Substring(0, 2)), pictureHash);
-                    if (File.Exists(picturePath) == true)
+                    if (File.Exists(picturePath))
                     {
                         // Image.FromFile keeps the backup file locked until this image is
                         // disposed, which Dispose does. A load failure jumps to the catch, so the

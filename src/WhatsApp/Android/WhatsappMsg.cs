@@ -60,32 +60,32 @@ namespace JALNERO.SocialApp.WhatsApp.Android
                             record.noticeType = MsgNoticeType.GroupCreated;
                             break;
                         }
-                    case 0xB:
+                    case 11:
                         {
                             record.noticeType = MsgNoticeType.SecurityChange;
                             break;
                         }
-                    case 0xC:
+                    case 12:
                         {
                             record.noticeType = MsgNoticeType.GroupChangeSubject;
                             break;
                         }
-                    case 0xE:
+                    case 14:
                         {
                             record.noticeType = MsgNoticeType.GroupParticipantsRemoved;
                             break;
                         }
-                    case 0x1B:
+                    case 27:
                         {
                             record.noticeType = MsgNoticeType.GroupDescriptionChanged;
                             break;
                         }
-                    case 5L:
+                    case 5:
                         {
                             record.noticeType = MsgNoticeType.GroupParticipantsRemoved;
                             break;
                         }
-                    case 6L:
+                    case 6:
                         {
                             record.noticeType = MsgNoticeType.GroupParticipantPromotedDemoted;
                             break;
